@@ -1,0 +1,468 @@
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Security;
+[assembly: AssemblyVersion("1.0.1783.29512")]
+
+internal partial class Module
+{
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void exit(int p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int MessageBoxA(HWND__* p0, sbyte* p1, sbyte* p2, uint p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int CallNative(int p0, void** p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* AllocateNative(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void ThrowOutOfRange(std._String_base* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* memmove(void* p0, void* p1, uint p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void ThrowLengthError(std._String_base* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void delete(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int __CxxQueryExceptionSize();
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxDetectRethrow(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* @new(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint _WinMainCRTStartup();
+
+    public static unsafe void AssignChar(sbyte* _Left, sbyte* _Right)
+    {
+        *_Left = *_Right;
+    }
+
+    public static unsafe sbyte* CopyChars(sbyte* _First1, sbyte* _First2, uint _Count)
+    {
+        var target = memcpy((void*) _First1, (void*) _First2, _Count);
+        return (sbyte*) target;
+    }
+
+    public static unsafe sbyte* MoveChars(sbyte* _First1, sbyte* _First2, uint _Count)
+    {
+        var target = memmove((void*) _First1, (void*) _First2, _Count);
+        return (sbyte*) target;
+    }
+
+    [SpecialName]
+    public static unsafe std.a* ConstructAllocator(std.a* self, std.a* _Other)
+    {
+        return self;
+    }
+
+    public static unsafe p* GetInstanceStack(CFunctionInstance* self)
+    {
+        var stack = (p*) self;
+        return stack;
+    }
+
+    /// <summary>
+    /// Index of the current entry is read from offset 16 and the array from offset 8. The three
+    /// accessors read the ints at offsets 4, 8 and 12 of that entry.
+    /// </summary>
+    public static unsafe uint GetCurrentActivationWord1(CFunctionInstance* self)
+    {
+        var value = *(int*) ((byte*) GetActivationStackItem((t*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 4);
+        return (uint) value;
+    }
+
+    public static unsafe uint GetCurrentActivationWord2(CFunctionInstance* self)
+    {
+        var value = *(int*) ((byte*) GetActivationStackItem((t*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 8);
+        return (uint) value;
+    }
+
+    public static unsafe uint GetCurrentActivationWord3(CFunctionInstance* self)
+    {
+        var value = *(int*) ((byte*) GetActivationStackItem((t*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 12);
+        return (uint) value;
+    }
+
+    /// <summary>
+    /// The thread must be set to STA before the form is created, because Windows Forms needs a
+    /// single-threaded apartment for features such as the clipboard and drag and drop. The exit
+    /// code is always 0.
+    /// </summary>
+    public static unsafe int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
+    {
+        var thread = Thread.CurrentThread;
+        thread.ApartmentState = ApartmentState.STA;
+        var form = new Debugger1.Form1();
+        Application.Run(form);
+        var exitCode = 0;
+        return exitCode;
+    }
+
+    public static unsafe uint GetStackBase(p* self)
+    {
+        var value = *(int*) ((byte*) self + 4);
+        return (uint) value;
+    }
+
+    /// <summary>
+    /// A string assigned a part of itself is cut in place: the tail is erased first, so _Roff still
+    /// points at the start of the part when the head is erased. With size 10, _Roff 3 and length 4,
+    /// chars from 7 onward go first, then chars 0 to 2, which leaves 4.
+    /// </summary>
+    public static unsafe std.b* AssignSubstring(std.b* self, std.b* _Right, uint _Roff, uint _Count)
+    {
+        if (GetSize(_Right) < _Roff)
+        {
+            ThrowOutOfRange((std._String_base*) self);
+        }
+        var length = GetSize(_Right) - _Roff;
+        if (_Count < length)
+        {
+            length = _Count;
+        }
+        // Not copied through Grow, which could reallocate the buffer that is also the source.
+        if (self == _Right)
+        {
+            Erase(self, _Roff + length, bk);
+            Erase(self, 0, _Roff);
+        }
+        else
+        {
+            // Grow returns false for a zero length, so no copy is made then.
+            if (Grow(self, length, false))
+            {
+                CopyChars(GetBuffer(self), GetConstBuffer(_Right) + _Roff, length);
+                cd(self, length);
+            }
+        }
+        return self;
+    }
+
+    /// <summary>
+    /// Offset 24 holds the capacity. Offset 4 holds either the chars inline or a pointer to a heap
+    /// buffer, and a capacity of 16 or more marks the heap case. _Newsize must fit the inline area,
+    /// at most 15 chars, because that many are copied into it. Grow only calls this with a value
+    /// below 16.
+    /// </summary>
+    public static unsafe void Tidy(std.b* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    {
+        if (_Built)
+        {
+            if (16u <= (uint) *(int*) ((byte*) self + 24))
+            {
+                sbyte* buffer = (sbyte*) (*(int*) ((byte*) self + 4));
+                if (0 < _Newsize)
+                {
+                    // The heap pointer is kept in a local before the copy, because the copy
+                    // overwrites the field that held it.
+                    CopyChars((sbyte*) ((byte*) self + 4), buffer, _Newsize);
+                }
+                // The block is freed after its chars have been copied out of it.
+                Deallocate((std.r*) self, buffer, (uint) *(int*) ((byte*) self + 24) + 1);
+            }
+        }
+        *(int*) ((byte*) self + 24) = 15;
+        cd(self, _Newsize);
+    }
+
+    public static unsafe sbyte* GetConstBuffer(std.b* self)
+    {
+        if (16u <= (uint) *(int*) ((byte*) self + 24))
+        {
+            var buffer = (sbyte*) (*(int*) ((byte*) self + 4));
+            return buffer;
+        }
+        var inlineBuffer = (sbyte*) ((byte*) self + 4);
+        return inlineBuffer;
+    }
+
+    [SpecialName]
+    public static unsafe std.s* ConstructStringValue(std.s* self, std.r* _Al)
+    {
+        CopyCharAllocator((std.r*) self, _Al);
+        return self;
+    }
+
+    [SpecialName]
+    public static unsafe std.r* CopyCharAllocator(std.r* self, std.r* _Other)
+    {
+        return self;
+    }
+
+    /// <summary>
+    /// Throws if _Off is past the size. _Count is clamped to the chars that remain: with size 10,
+    /// _Off 3 and _Count 20, 7 chars go and nothing is moved.
+    /// </summary>
+    public static unsafe std.b* Erase(std.b* self, uint _Off, uint _Count)
+    {
+        if ((uint) *(int*) ((byte*) self + 20) < _Off)
+        {
+            ThrowOutOfRange((std._String_base*) self);
+        }
+        if ((uint) (*(int*) ((byte*) self + 20) - (int) _Off) < _Count)
+        {
+            _Count = (uint) *(int*) ((byte*) self + 20) - _Off;
+        }
+        if (0 < _Count)
+        {
+            // Source and target overlap, so this must be a move, not a copy.
+            MoveChars(GetBuffer(self) + _Off, GetBuffer(self) + _Off + _Count, (uint) *(int*) ((byte*) self + 20) - _Off - _Count);
+            var newSize = (uint) *(int*) ((byte*) self + 20) - _Count;
+            cd(self, newSize);
+        }
+        return self;
+    }
+
+    public static unsafe uint GetSize(std.b* self)
+    {
+        var size = *(int*) ((byte*) self + 20);
+        return (uint) size;
+    }
+
+    /// <summary>
+    /// Throws if _Newsize exceeds GetMaxSize. Returns true only when _Newsize is above zero, even
+    /// if nothing was reallocated.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static unsafe bool Grow(std.b* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)]
+    bool _Trim)
+    {
+        if (GetMaxSize(self) < _Newsize)
+        {
+            ThrowLengthError((std._String_base*) self);
+        }
+        if ((uint) *(int*) ((byte*) self + 24) < _Newsize)
+        {
+            ch(self, _Newsize, (uint) *(int*) ((byte*) self + 20));
+        }
+        else
+        {
+            // With _Trim set and a size below 16, a heap string moves back to the inline buffer
+            // and keeps min(_Newsize, current size) chars.
+            if (_Trim && _Newsize < 16)
+            {
+                uint keptSize;
+                if (_Newsize < (uint) *(int*) ((byte*) self + 20))
+                {
+                    keptSize = _Newsize;
+                }
+                else
+                {
+                    keptSize = (uint) *(int*) ((byte*) self + 20);
+                }
+                Tidy(self, true, keptSize);
+            }
+            else
+            {
+                if (_Newsize == 0)
+                {
+                    cd(self, 0);
+                }
+            }
+        }
+        var hasRoom = (byte) (0 < _Newsize ? 1 : 0);
+        return hasRoom != 0;
+    }
+
+    public static unsafe sbyte* GetBuffer(std.b* self)
+    {
+        if (16u <= (uint) *(int*) ((byte*) self + 24))
+        {
+            var buffer = (sbyte*) (*(int*) ((byte*) self + 4));
+            return buffer;
+        }
+        var inlineBuffer = (sbyte*) ((byte*) self + 4);
+        return inlineBuffer;
+    }
+
+    /// <summary>
+    /// _Count is not used; the block is freed by pointer alone.
+    /// </summary>
+    public static unsafe void Deallocate(std.r* self, sbyte* _Ptr, uint _Count)
+    {
+        delete((void*) _Ptr);
+    }
+
+    /// <summary>
+    /// One less than the allocator limit, and never below 1. With the limit 4294967295 this is
+    /// 4294967294.
+    /// </summary>
+    public static unsafe uint GetMaxSize(std.b* self)
+    {
+        var maxCount = GetAllocatorMaxSize((std.r*) self);
+        int maxSize;
+        if (maxCount <= 1)
+        {
+            maxSize = 1;
+        }
+        else
+        {
+            maxSize = (int) maxCount - 1;
+        }
+        return (uint) maxSize;
+    }
+
+    public static unsafe sbyte* Allocate(std.r* self, uint _Count)
+    {
+        sbyte* buffer = AllocateChars(_Count, null);
+        return buffer;
+    }
+
+    public static unsafe uint GetAllocatorMaxSize(std.r* self)
+    {
+        uint maxCount = unchecked((uint) 4294967295);
+        uint result;
+        if (0 < maxCount)
+        {
+            result = maxCount;
+        }
+        else
+        {
+            result = 1;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Entries are 16 bytes apart, counted from the address stored at the start of self.
+    /// </summary>
+    public static unsafe StackItem* GetStackItem(p* self, uint index)
+    {
+        var address = *(int*) self + (int) index * 16;
+        return (StackItem*) address;
+    }
+
+    /// <summary>
+    /// Entries are 20 bytes apart. Addresses are read as int, so this only holds in a 32-bit
+    /// process.
+    /// </summary>
+    public static unsafe ActivationStackItem* GetActivationStackItem(t* self, uint index)
+    {
+        var address = *(int*) self + (int) index * 20;
+        return (ActivationStackItem*) address;
+    }
+
+    public static unsafe uint GetFunctionCount(q* self)
+    {
+        var count = GetVectorSize((std.u*) self);
+        return count;
+    }
+
+    public static unsafe FUNCTION_HEADER* GetFunctionHeader(q* self, int index)
+    {
+        var header = (FUNCTION_HEADER*) (*(int*) cq((std.u*) self, (uint) index));
+        return header;
+    }
+
+    public static unsafe sbyte* AllocateChars(uint _Count, sbyte* _Tag)
+    {
+        void* buffer = @new(_Count);
+        return (sbyte*) buffer;
+    }
+
+    /// <summary>
+    /// A null first pointer means an empty vector. Otherwise the byte distance is divided by 4-byte
+    /// pointers: 0x1010 minus 0x1000 gives 4.
+    /// </summary>
+    public static unsafe uint GetVectorSize(std.u* self)
+    {
+        int count;
+        if (*(int*) ((byte*) self + 4) == 0)
+        {
+            count = 0;
+        }
+        else
+        {
+            count = (*(int*) ((byte*) self + 8) - *(int*) ((byte*) self + 4)) >> 2;
+        }
+        return (uint) count;
+    }
+
+    public static unsafe std.u.iterator* GetBegin(std.u* self, std.u.iterator* result)
+    {
+        ConstructIterator(result, (FUNCTION_HEADER**) (*(int*) ((byte*) self + 4)));
+        var begin = result;
+        return begin;
+    }
+
+    public static unsafe FUNCTION_HEADER** Dereference(std.u.iterator* self)
+    {
+        var current = DereferenceConst((std.u.const_iterator*) self);
+        return current;
+    }
+
+    [SpecialName]
+    public static unsafe std.u.iterator* ConstructIterator(std.u.iterator* self, FUNCTION_HEADER** _Ptr)
+    {
+        ConstructConstIterator((std.u.const_iterator*) self, _Ptr);
+        return self;
+    }
+
+    /// <summary>
+    /// _Off counts elements, so the stored address moves by _Off times 4 bytes.
+    /// </summary>
+    public static unsafe std.u.iterator* Advance(std.u.iterator* self, int _Off)
+    {
+        *(int*) self = (*(int*) self + _Off * 4);
+        var advanced = self;
+        return advanced;
+    }
+
+    public static unsafe FUNCTION_HEADER** DereferenceConst(std.u.const_iterator* self)
+    {
+        var current = (FUNCTION_HEADER**) (*(int*) self);
+        return current;
+    }
+
+    [SpecialName]
+    public static unsafe std.u.const_iterator* ConstructConstIterator(std.u.const_iterator* self, FUNCTION_HEADER** _Ptr)
+    {
+        *(int*) self = (int) _Ptr;
+        return self;
+    }
+}
