@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -9,6 +10,8 @@ using System.Security;
 
 internal partial class Module
 {
+    public const uint bk = 4294967295;
+
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void exit(int p0);
@@ -21,26 +24,32 @@ internal partial class Module
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int CallNative(int p0, void** p1);
 
+    [DllImport("crt")]
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* AllocateNative(uint p0);
 
+    [DllImport("crt")]
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void ThrowOutOfRange(std._String_base* p0);
 
+    [DllImport("msvcrt")]
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
 
+    [DllImport("msvcrt")]
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* memmove(void* p0, void* p1, uint p2);
 
+    [DllImport("crt")]
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void ThrowLengthError(std._String_base* p0);
 
+    [DllImport("crt")]
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void delete(void* p0);
@@ -69,6 +78,7 @@ internal partial class Module
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
+    [DllImport("crt")]
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* @new(uint p0);
@@ -136,11 +146,20 @@ internal partial class Module
     public static unsafe int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
     {
         var thread = Thread.CurrentThread;
-        thread.ApartmentState = ApartmentState.STA;
+        if (thread.ApartmentState != ApartmentState.STA)
+        {
+            thread.ApartmentState = ApartmentState.STA;
+        }
         var form = new Debugger1.Form1();
         Application.Run(form);
         var exitCode = 0;
         return exitCode;
+    }
+
+    [STAThread]
+    public static unsafe int Main()
+    {
+        return WinMain(null, null, null, 1);
     }
 
     public static unsafe uint GetStackBase(p* self)
@@ -208,6 +227,33 @@ internal partial class Module
         }
         *(int*) ((byte*) self + 24) = 15;
         cd(self, _Newsize);
+    }
+
+    /// <summary>
+    /// Stores the size at offset 20 and ends the chars with a 0 after it.
+    /// </summary>
+    public static unsafe void cd(std.b* self, uint _Newsize)
+    {
+        *(int*) ((byte*) self + 20) = (int) _Newsize;
+        sbyte terminator = 0;
+        AssignChar(GetBuffer(self) + _Newsize, &terminator);
+    }
+
+    /// <summary>
+    /// Moves the first _Oldlen chars to a new heap buffer of capacity _Newsize | 15.
+    /// </summary>
+    public static unsafe void ch(std.b* self, uint _Newsize, uint _Oldlen)
+    {
+        var capacity = _Newsize | 15;
+        sbyte* buffer = Allocate((std.r*) self, capacity + 1);
+        if (0 < _Oldlen)
+        {
+            CopyChars(buffer, GetBuffer(self), _Oldlen);
+        }
+        Tidy(self, true, 0);
+        *(int*) ((byte*) self + 4) = (int) buffer;
+        *(int*) ((byte*) self + 24) = (int) capacity;
+        cd(self, _Oldlen);
     }
 
     public static unsafe sbyte* GetConstBuffer(std.b* self)
@@ -397,6 +443,13 @@ internal partial class Module
     {
         var header = (FUNCTION_HEADER*) (*(int*) cq((std.u*) self, (uint) index));
         return header;
+    }
+
+    public static unsafe FUNCTION_HEADER** cq(std.u* self, uint _Pos)
+    {
+        var begin = new std.u.iterator();
+        var slot = Dereference(Advance(GetBegin(self, &begin), (int) _Pos));
+        return slot;
     }
 
     public static unsafe sbyte* AllocateChars(uint _Count, sbyte* _Tag)

@@ -369,6 +369,130 @@ namespace Debugger1
 
 		private static System.Windows.Forms.ListView m_pStack;
 
+		private void Form1_Load(object sender, System.EventArgs e)
+		{
+			theScript=IScript.Create();
+			m_pStack=lstStack;
+		}
+
+		private void mnuScriptLoad_Click(object sender, System.EventArgs e)
+		{
+			if(openFileDialog1.ShowDialog()!=System.Windows.Forms.DialogResult.OK)
+				return;
+			if(!LoadScript(openFileDialog1.FileName))
+			{
+				System.Windows.Forms.MessageBox.Show("The script "+openFileDialog1.FileName+" could not be loaded.","Universal Script Debugger",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Error);
+			}
+		}
+
+		public bool LoadScript(string fileName)
+		{
+			sbyte*pFileName=ConvertStringToCharArray(fileName);
+			bool loaded=IScript.Load(theScript,pFileName);
+			Module.delete(pFileName);
+			if(!loaded)
+				return false;
+
+			m_CurrInstruction=null;
+			lstscript.Items.Clear();
+			uint address=0;
+			while(address<theScript->CodeSize)
+			{
+				string mnemonic, o1, o2;
+				uint size=IScript.Disassemble(theScript,address,out mnemonic,out o1,out o2);
+				lstscript.Items.Add(new System.Windows.Forms.ListViewItem(new string[]{address.ToString(),mnemonic,o1,o2,size.ToString()}));
+				address+=size;
+			}
+
+			lstFunctions.Items.Clear();
+			q*pFunctions=&theScript->Functions;
+			for(int i=0;i<Module.GetFunctionCount(pFunctions);i++)
+			{
+				FUNCTION_HEADER*pHeader=Module.GetFunctionHeader(pFunctions,i);
+				string name=new string(Module.GetConstBuffer((std.b*)pHeader));
+				lstFunctions.Items.Add(new System.Windows.Forms.ListViewItem(new string[]{name,(*(int*)((byte*)pHeader+28)).ToString(),(*(int*)((byte*)pHeader+32)).ToString()}));
+			}
+
+			lstct.Items.Clear();
+			for(uint i=0;i<theScript->ConstantCount;i++)
+			{
+				lstct.Items.Add(new System.Windows.Forms.ListViewItem(new string[]{i.ToString(),(*(int*)(theScript->Constants+i)).ToString()}));
+			}
+
+			ShowState();
+			return true;
+		}
+
+		/// <summary>
+		/// Shows PC, SP, BSP and the stack of the current activation, and marks the row at PC.
+		/// </summary>
+		void ShowState()
+		{
+			CFunctionInstance*pInstance=theScript->Instance;
+			uint pc=Module.GetCurrentActivationWord1(pInstance);
+			uint sp=Module.GetCurrentActivationWord2(pInstance);
+			lblPCd.Text=pc.ToString();
+			lblSPd.Text=sp.ToString();
+			lblBSPd.Text=Module.GetCurrentActivationWord3(pInstance).ToString();
+			FillStack(pInstance,sp);
+
+			UnmarkInstruction();
+			if(pc<theScript->CodeSize)
+			{
+				m_CurrInstruction=lstscript.Items[FindCode((int)pc,0,lstscript.Items.Count-1)];
+				m_CurrInstruction.BackColor=System.Drawing.Color.Yellow;
+				m_CurrInstruction.EnsureVisible();
+			}
+		}
+
+		void UnmarkInstruction()
+		{
+			if(m_CurrInstruction!=null)
+			{
+				m_CurrInstruction.BackColor=lstscript.BackColor;
+				m_CurrInstruction=null;
+			}
+		}
+
+		static void FillStack(CFunctionInstance*pInstance,uint count)
+		{
+			m_pStack.Items.Clear();
+			p*pStack=Module.GetInstanceStack(pInstance);
+			for(uint i=0;i<count;i++)
+			{
+				StackItem*pItem=Module.GetStackItem(pStack,i);
+				m_pStack.Items.Add(new System.Windows.Forms.ListViewItem(new string[]{i.ToString(),(*(int*)pItem).ToString()}));
+			}
+		}
+
+		private void mnuDebugRun_Click(object sender, System.EventArgs e)
+		{
+			if(!IScript.Step(theScript))
+				return;
+			while(IScript.Step(theScript));
+			ShowState();
+		}
+
+		private void mnuDebugStep_Click(object sender, System.EventArgs e)
+		{
+			if(IScript.Step(theScript))
+				ShowState();
+		}
+
+		private void mnudebugStop_Click(object sender, System.EventArgs e)
+		{
+			IScript.Stop(theScript);
+			UnmarkInstruction();
+		}
+
+		private void mnudebugRestart_Click(object sender, System.EventArgs e)
+		{
+			if(theScript->CodeSize==0)
+				return;
+			IScript.Reset(theScript);
+			ShowState();
+		}
+
 		public sbyte*ConvertStringToCharArray(string pString)
 		{
 			// Bytes follow the system's default ANSI code page, not UTF-8.
@@ -377,7 +501,7 @@ namespace Debugger1
 			
 			// One extra byte holds the terminating zero, so "abc" takes 4 bytes with the last one
 			// 0.
-			sbyte*pBuffer=(sbyte*)Module.cz((uint)(encodedBytes.Length+1));
+			sbyte*pBuffer=(sbyte*)Module.AllocateNative((uint)(encodedBytes.Length+1));
 			
 			uint i;
 			for(i=0;i<encodedBytes.Length;i++)
