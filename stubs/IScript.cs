@@ -56,7 +56,7 @@ public unsafe struct IScript
         foreach (var line in lines)
         {
             var words = line.Split((char[]) null, System.StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0 || words[0].StartsWith(";"))
+            if (words.Length == 0 || words[0][0] == ';')
             {
                 continue;
             }
@@ -213,7 +213,7 @@ public unsafe struct IScript
             case Ret: popped = 1; break;
         }
         var sp = record[2];
-        if (sp - popped < record[3] || Module.GetStackBase((p*) self->Instance) < (uint) (sp - popped + pushed))
+        if (sp - popped < record[3] || Module.GetStackBase(Module.GetInstanceStack(self->Instance)) < (uint) (sp - popped + pushed))
         {
             self->Ended = true;
             return true;
