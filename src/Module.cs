@@ -10,7 +10,7 @@ using System.Security;
 
 internal partial class Module
 {
-    public const uint bk = 4294967295;
+    public const uint npos = 4294967295;
 
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -105,36 +105,36 @@ internal partial class Module
     }
 
     [SpecialName]
-    public static unsafe std.a* ConstructAllocator(std.a* self, std.a* _Other)
+    public static unsafe std.allocator* ConstructAllocator(std.allocator* self, std.allocator* _Other)
     {
         return self;
     }
 
-    public static unsafe p* GetInstanceStack(CFunctionInstance* self)
+    public static unsafe ValueStack* GetInstanceStack(CFunctionInstance* self)
     {
-        var stack = (p*) self;
+        var stack = (ValueStack*) self;
         return stack;
     }
 
     /// <summary>
     /// Index of the current entry is read from offset 16 and the array from offset 8. The three
-    /// accessors read the ints at offsets 4, 8 and 12 of that entry.
+    /// accessors read PC, SP and BSP, the ints at offsets 4, 8 and 12 of that entry.
     /// </summary>
-    public static unsafe uint GetCurrentActivationWord1(CFunctionInstance* self)
+    public static unsafe uint GetCurrentPC(CFunctionInstance* self)
     {
-        var value = *(int*) ((byte*) GetActivationStackItem((t*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 4);
+        var value = *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 4);
         return (uint) value;
     }
 
-    public static unsafe uint GetCurrentActivationWord2(CFunctionInstance* self)
+    public static unsafe uint GetCurrentSP(CFunctionInstance* self)
     {
-        var value = *(int*) ((byte*) GetActivationStackItem((t*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 8);
+        var value = *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 8);
         return (uint) value;
     }
 
-    public static unsafe uint GetCurrentActivationWord3(CFunctionInstance* self)
+    public static unsafe uint GetCurrentBSP(CFunctionInstance* self)
     {
-        var value = *(int*) ((byte*) GetActivationStackItem((t*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 12);
+        var value = *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 12);
         return (uint) value;
     }
 
@@ -162,7 +162,7 @@ internal partial class Module
         return WinMain(null, null, null, 1);
     }
 
-    public static unsafe uint GetStackBase(p* self)
+    public static unsafe uint GetStackCapacity(ValueStack* self)
     {
         var value = *(int*) ((byte*) self + 4);
         return (uint) value;
@@ -173,7 +173,7 @@ internal partial class Module
     /// points at the start of the part when the head is erased. With size 10, _Roff 3 and length 4,
     /// chars from 7 onward go first, then chars 0 to 2, which leaves 4.
     /// </summary>
-    public static unsafe std.b* AssignSubstring(std.b* self, std.b* _Right, uint _Roff, uint _Count)
+    public static unsafe std.basic_string* AssignSubstring(std.basic_string* self, std.basic_string* _Right, uint _Roff, uint _Count)
     {
         if (GetSize(_Right) < _Roff)
         {
@@ -187,7 +187,7 @@ internal partial class Module
         // Not copied through Grow, which could reallocate the buffer that is also the source.
         if (self == _Right)
         {
-            Erase(self, _Roff + length, bk);
+            Erase(self, _Roff + length, npos);
             Erase(self, 0, _Roff);
         }
         else
@@ -196,7 +196,7 @@ internal partial class Module
             if (Grow(self, length, false))
             {
                 CopyChars(GetBuffer(self), GetConstBuffer(_Right) + _Roff, length);
-                cd(self, length);
+                SetSize(self, length);
             }
         }
         return self;
@@ -208,7 +208,7 @@ internal partial class Module
     /// at most 15 chars, because that many are copied into it. Grow only calls this with a value
     /// below 16.
     /// </summary>
-    public static unsafe void Tidy(std.b* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
+    public static unsafe void Tidy(std.basic_string* self, [MarshalAs(UnmanagedType.U1)] bool _Built, uint _Newsize)
     {
         if (_Built)
         {
@@ -222,17 +222,17 @@ internal partial class Module
                     CopyChars((sbyte*) ((byte*) self + 4), buffer, _Newsize);
                 }
                 // The block is freed after its chars have been copied out of it.
-                Deallocate((std.r*) self, buffer, (uint) *(int*) ((byte*) self + 24) + 1);
+                Deallocate((std.char_allocator*) self, buffer, (uint) *(int*) ((byte*) self + 24) + 1);
             }
         }
         *(int*) ((byte*) self + 24) = 15;
-        cd(self, _Newsize);
+        SetSize(self, _Newsize);
     }
 
     /// <summary>
     /// Stores the size at offset 20 and ends the chars with a 0 after it.
     /// </summary>
-    public static unsafe void cd(std.b* self, uint _Newsize)
+    public static unsafe void SetSize(std.basic_string* self, uint _Newsize)
     {
         *(int*) ((byte*) self + 20) = (int) _Newsize;
         sbyte terminator = 0;
@@ -242,10 +242,10 @@ internal partial class Module
     /// <summary>
     /// Moves the first _Oldlen chars to a new heap buffer of capacity _Newsize | 15.
     /// </summary>
-    public static unsafe void ch(std.b* self, uint _Newsize, uint _Oldlen)
+    public static unsafe void Reallocate(std.basic_string* self, uint _Newsize, uint _Oldlen)
     {
         var capacity = _Newsize | 15;
-        sbyte* buffer = Allocate((std.r*) self, capacity + 1);
+        sbyte* buffer = Allocate((std.char_allocator*) self, capacity + 1);
         if (0 < _Oldlen)
         {
             CopyChars(buffer, GetBuffer(self), _Oldlen);
@@ -253,10 +253,10 @@ internal partial class Module
         Tidy(self, true, 0);
         *(int*) ((byte*) self + 4) = (int) buffer;
         *(int*) ((byte*) self + 24) = (int) capacity;
-        cd(self, _Oldlen);
+        SetSize(self, _Oldlen);
     }
 
-    public static unsafe sbyte* GetConstBuffer(std.b* self)
+    public static unsafe sbyte* GetConstBuffer(std.basic_string* self)
     {
         if (16u <= (uint) *(int*) ((byte*) self + 24))
         {
@@ -268,14 +268,14 @@ internal partial class Module
     }
 
     [SpecialName]
-    public static unsafe std.s* ConstructStringValue(std.s* self, std.r* _Al)
+    public static unsafe std._String_val* ConstructStringValue(std._String_val* self, std.char_allocator* _Al)
     {
-        CopyCharAllocator((std.r*) self, _Al);
+        CopyCharAllocator((std.char_allocator*) self, _Al);
         return self;
     }
 
     [SpecialName]
-    public static unsafe std.r* CopyCharAllocator(std.r* self, std.r* _Other)
+    public static unsafe std.char_allocator* CopyCharAllocator(std.char_allocator* self, std.char_allocator* _Other)
     {
         return self;
     }
@@ -284,7 +284,7 @@ internal partial class Module
     /// Throws if _Off is past the size. _Count is clamped to the chars that remain: with size 10,
     /// _Off 3 and _Count 20, 7 chars go and nothing is moved.
     /// </summary>
-    public static unsafe std.b* Erase(std.b* self, uint _Off, uint _Count)
+    public static unsafe std.basic_string* Erase(std.basic_string* self, uint _Off, uint _Count)
     {
         if ((uint) *(int*) ((byte*) self + 20) < _Off)
         {
@@ -299,12 +299,12 @@ internal partial class Module
             // Source and target overlap, so this must be a move, not a copy.
             MoveChars(GetBuffer(self) + _Off, GetBuffer(self) + _Off + _Count, (uint) *(int*) ((byte*) self + 20) - _Off - _Count);
             var newSize = (uint) *(int*) ((byte*) self + 20) - _Count;
-            cd(self, newSize);
+            SetSize(self, newSize);
         }
         return self;
     }
 
-    public static unsafe uint GetSize(std.b* self)
+    public static unsafe uint GetSize(std.basic_string* self)
     {
         var size = *(int*) ((byte*) self + 20);
         return (uint) size;
@@ -315,7 +315,7 @@ internal partial class Module
     /// if nothing was reallocated.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public static unsafe bool Grow(std.b* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)]
+    public static unsafe bool Grow(std.basic_string* self, uint _Newsize, [MarshalAs(UnmanagedType.U1)]
     bool _Trim)
     {
         if (GetMaxSize(self) < _Newsize)
@@ -324,7 +324,7 @@ internal partial class Module
         }
         if ((uint) *(int*) ((byte*) self + 24) < _Newsize)
         {
-            ch(self, _Newsize, (uint) *(int*) ((byte*) self + 20));
+            Reallocate(self, _Newsize, (uint) *(int*) ((byte*) self + 20));
         }
         else
         {
@@ -347,7 +347,7 @@ internal partial class Module
             {
                 if (_Newsize == 0)
                 {
-                    cd(self, 0);
+                    SetSize(self, 0);
                 }
             }
         }
@@ -355,7 +355,7 @@ internal partial class Module
         return hasRoom != 0;
     }
 
-    public static unsafe sbyte* GetBuffer(std.b* self)
+    public static unsafe sbyte* GetBuffer(std.basic_string* self)
     {
         if (16u <= (uint) *(int*) ((byte*) self + 24))
         {
@@ -369,7 +369,7 @@ internal partial class Module
     /// <summary>
     /// _Count is not used; the block is freed by pointer alone.
     /// </summary>
-    public static unsafe void Deallocate(std.r* self, sbyte* _Ptr, uint _Count)
+    public static unsafe void Deallocate(std.char_allocator* self, sbyte* _Ptr, uint _Count)
     {
         delete((void*) _Ptr);
     }
@@ -378,9 +378,9 @@ internal partial class Module
     /// One less than the allocator limit, and never below 1. With the limit 4294967295 this is
     /// 4294967294.
     /// </summary>
-    public static unsafe uint GetMaxSize(std.b* self)
+    public static unsafe uint GetMaxSize(std.basic_string* self)
     {
-        var maxCount = GetAllocatorMaxSize((std.r*) self);
+        var maxCount = GetAllocatorMaxSize((std.char_allocator*) self);
         int maxSize;
         if (maxCount <= 1)
         {
@@ -393,13 +393,13 @@ internal partial class Module
         return (uint) maxSize;
     }
 
-    public static unsafe sbyte* Allocate(std.r* self, uint _Count)
+    public static unsafe sbyte* Allocate(std.char_allocator* self, uint _Count)
     {
         sbyte* buffer = AllocateChars(_Count, null);
         return buffer;
     }
 
-    public static unsafe uint GetAllocatorMaxSize(std.r* self)
+    public static unsafe uint GetAllocatorMaxSize(std.char_allocator* self)
     {
         uint maxCount = unchecked((uint) 4294967295);
         uint result;
@@ -417,7 +417,7 @@ internal partial class Module
     /// <summary>
     /// Entries are 16 bytes apart, counted from the address stored at the start of self.
     /// </summary>
-    public static unsafe StackItem* GetStackItem(p* self, uint index)
+    public static unsafe StackItem* GetStackItem(ValueStack* self, uint index)
     {
         var address = *(int*) self + (int) index * 16;
         return (StackItem*) address;
@@ -427,27 +427,27 @@ internal partial class Module
     /// Entries are 20 bytes apart. Addresses are read as int, so this only holds in a 32-bit
     /// process.
     /// </summary>
-    public static unsafe ActivationStackItem* GetActivationStackItem(t* self, uint index)
+    public static unsafe ActivationStackItem* GetActivationStackItem(ActivationStack* self, uint index)
     {
         var address = *(int*) self + (int) index * 20;
         return (ActivationStackItem*) address;
     }
 
-    public static unsafe uint GetFunctionCount(q* self)
+    public static unsafe uint GetFunctionCount(FunctionTable* self)
     {
-        var count = GetVectorSize((std.u*) self);
+        var count = GetVectorSize((std.vector*) self);
         return count;
     }
 
-    public static unsafe FUNCTION_HEADER* GetFunctionHeader(q* self, int index)
+    public static unsafe FUNCTION_HEADER* GetFunctionHeader(FunctionTable* self, int index)
     {
-        var header = (FUNCTION_HEADER*) (*(int*) cq((std.u*) self, (uint) index));
+        var header = (FUNCTION_HEADER*) (*(int*) GetSlot((std.vector*) self, (uint) index));
         return header;
     }
 
-    public static unsafe FUNCTION_HEADER** cq(std.u* self, uint _Pos)
+    public static unsafe FUNCTION_HEADER** GetSlot(std.vector* self, uint _Pos)
     {
-        var begin = new std.u.iterator();
+        var begin = new std.vector.iterator();
         var slot = Dereference(Advance(GetBegin(self, &begin), (int) _Pos));
         return slot;
     }
@@ -462,7 +462,7 @@ internal partial class Module
     /// A null first pointer means an empty vector. Otherwise the byte distance is divided by 4-byte
     /// pointers: 0x1010 minus 0x1000 gives 4.
     /// </summary>
-    public static unsafe uint GetVectorSize(std.u* self)
+    public static unsafe uint GetVectorSize(std.vector* self)
     {
         int count;
         if (*(int*) ((byte*) self + 4) == 0)
@@ -476,44 +476,44 @@ internal partial class Module
         return (uint) count;
     }
 
-    public static unsafe std.u.iterator* GetBegin(std.u* self, std.u.iterator* result)
+    public static unsafe std.vector.iterator* GetBegin(std.vector* self, std.vector.iterator* result)
     {
         ConstructIterator(result, (FUNCTION_HEADER**) (*(int*) ((byte*) self + 4)));
         var begin = result;
         return begin;
     }
 
-    public static unsafe FUNCTION_HEADER** Dereference(std.u.iterator* self)
+    public static unsafe FUNCTION_HEADER** Dereference(std.vector.iterator* self)
     {
-        var current = DereferenceConst((std.u.const_iterator*) self);
+        var current = DereferenceConst((std.vector.const_iterator*) self);
         return current;
     }
 
     [SpecialName]
-    public static unsafe std.u.iterator* ConstructIterator(std.u.iterator* self, FUNCTION_HEADER** _Ptr)
+    public static unsafe std.vector.iterator* ConstructIterator(std.vector.iterator* self, FUNCTION_HEADER** _Ptr)
     {
-        ConstructConstIterator((std.u.const_iterator*) self, _Ptr);
+        ConstructConstIterator((std.vector.const_iterator*) self, _Ptr);
         return self;
     }
 
     /// <summary>
     /// _Off counts elements, so the stored address moves by _Off times 4 bytes.
     /// </summary>
-    public static unsafe std.u.iterator* Advance(std.u.iterator* self, int _Off)
+    public static unsafe std.vector.iterator* Advance(std.vector.iterator* self, int _Off)
     {
         *(int*) self = (*(int*) self + _Off * 4);
         var advanced = self;
         return advanced;
     }
 
-    public static unsafe FUNCTION_HEADER** DereferenceConst(std.u.const_iterator* self)
+    public static unsafe FUNCTION_HEADER** DereferenceConst(std.vector.const_iterator* self)
     {
         var current = (FUNCTION_HEADER**) (*(int*) self);
         return current;
     }
 
     [SpecialName]
-    public static unsafe std.u.const_iterator* ConstructConstIterator(std.u.const_iterator* self, FUNCTION_HEADER** _Ptr)
+    public static unsafe std.vector.const_iterator* ConstructConstIterator(std.vector.const_iterator* self, FUNCTION_HEADER** _Ptr)
     {
         *(int*) self = (int) _Ptr;
         return self;

@@ -5,12 +5,12 @@ using System.Runtime.InteropServices;
 namespace std
 {
     [StructLayout(LayoutKind.Sequential, Size = 28)]
-    public struct b
+    public struct basic_string
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    public struct s
+    public struct _String_val
     {
     }
 
@@ -20,17 +20,17 @@ namespace std
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    public struct r
+    public struct char_allocator
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    public struct a
+    public struct allocator
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 16)]
-    public struct u
+    public struct vector
     {
         [StructLayout(LayoutKind.Sequential, Size = 4)]
         public struct iterator
@@ -65,17 +65,17 @@ public struct CFunctionInstance
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-public struct p
+public struct ValueStack
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-public struct t
+public struct ActivationStack
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 16)]
-public struct q
+public struct FunctionTable
 {
 }
 

@@ -8,7 +8,7 @@ using System.Text;
 
 public unsafe struct IScript
 {
-    public q Functions;
+    public FunctionTable Functions;
     public CFunctionInstance* Instance;
     public uint CodeSize;
     public StackItem* Constants;
@@ -122,7 +122,7 @@ public unsafe struct IScript
         for (var i = 0; i < names.Count; i++)
         {
             var header = (byte*) Module.@new((uint) sizeof(FUNCTION_HEADER));
-            var name = (std.b*) header;
+            var name = (std.basic_string*) header;
             var chars = Encoding.Default.GetBytes(names[i]);
             Module.Tidy(name, false, 0);
             fixed (byte* source = chars)
@@ -130,7 +130,7 @@ public unsafe struct IScript
                 if (Module.Grow(name, (uint) chars.Length, false))
                 {
                     Module.CopyChars(Module.GetBuffer(name), (sbyte*) source, (uint) chars.Length);
-                    Module.cd(name, (uint) chars.Length);
+                    Module.SetSize(name, (uint) chars.Length);
                 }
             }
             *(int*) (header + 28) = starts[i];
@@ -158,7 +158,7 @@ public unsafe struct IScript
         for (var i = 0; i < Module.GetFunctionCount(&self->Functions); i++)
         {
             var header = Module.GetFunctionHeader(&self->Functions, i);
-            Module.Tidy((std.b*) header, true, 0);
+            Module.Tidy((std.basic_string*) header, true, 0);
             Module.delete(header);
         }
         Module.delete((void*) *(int*) ((byte*) &self->Functions + 4));
@@ -187,7 +187,7 @@ public unsafe struct IScript
     static int* CurrentRecord(IScript* self)
     {
         var instance = (byte*) self->Instance;
-        return (int*) Module.GetActivationStackItem((t*) (instance + 8), (uint) *(int*) (instance + 16));
+        return (int*) Module.GetActivationStackItem((ActivationStack*) (instance + 8), (uint) *(int*) (instance + 16));
     }
 
     static int* Item(IScript* self, int index)
@@ -213,7 +213,7 @@ public unsafe struct IScript
             case Ret: popped = 1; break;
         }
         var sp = record[2];
-        if (sp - popped < record[3] || Module.GetStackBase(Module.GetInstanceStack(self->Instance)) < (uint) (sp - popped + pushed))
+        if (sp - popped < record[3] || Module.GetStackCapacity(Module.GetInstanceStack(self->Instance)) < (uint) (sp - popped + pushed))
         {
             self->Ended = true;
             return true;

@@ -7,9 +7,9 @@ namespace Debugger1.Tests
     /// </summary>
     public unsafe class StringTests
     {
-        static std.b* Make(string text)
+        static std.basic_string* Make(string text)
         {
-            var self = (std.b*) Module.@new(28);
+            var self = (std.basic_string*) Module.@new(28);
             Module.Tidy(self, false, 0);
             fixed (char* chars = text)
             {
@@ -18,18 +18,18 @@ namespace Debugger1.Tests
                 {
                     Module.GetBuffer(self)[i] = (sbyte) chars[i];
                 }
-                Module.cd(self, (uint) text.Length);
+                Module.SetSize(self, (uint) text.Length);
             }
             return self;
         }
 
-        static string Text(std.b* self)
+        static string Text(std.basic_string* self)
         {
             Assert.Equal(0, Module.GetConstBuffer(self)[Module.GetSize(self)]);
             return new string(Module.GetConstBuffer(self), 0, (int) Module.GetSize(self));
         }
 
-        static uint Capacity(std.b* self)
+        static uint Capacity(std.basic_string* self)
         {
             return *(uint*) ((byte*) self + 24);
         }

@@ -405,11 +405,11 @@ namespace Debugger1
 			}
 
 			lstFunctions.Items.Clear();
-			q*pFunctions=&theScript->Functions;
+			FunctionTable*pFunctions=&theScript->Functions;
 			for(int i=0;i<Module.GetFunctionCount(pFunctions);i++)
 			{
 				FUNCTION_HEADER*pHeader=Module.GetFunctionHeader(pFunctions,i);
-				string name=new string(Module.GetConstBuffer((std.b*)pHeader));
+				string name=new string(Module.GetConstBuffer((std.basic_string*)pHeader));
 				lstFunctions.Items.Add(new System.Windows.Forms.ListViewItem(new string[]{name,(*(int*)((byte*)pHeader+28)).ToString(),(*(int*)((byte*)pHeader+32)).ToString()}));
 			}
 
@@ -429,11 +429,11 @@ namespace Debugger1
 		void ShowState()
 		{
 			CFunctionInstance*pInstance=theScript->Instance;
-			uint pc=Module.GetCurrentActivationWord1(pInstance);
-			uint sp=Module.GetCurrentActivationWord2(pInstance);
+			uint pc=Module.GetCurrentPC(pInstance);
+			uint sp=Module.GetCurrentSP(pInstance);
 			lblPCd.Text=pc.ToString();
 			lblSPd.Text=sp.ToString();
-			lblBSPd.Text=Module.GetCurrentActivationWord3(pInstance).ToString();
+			lblBSPd.Text=Module.GetCurrentBSP(pInstance).ToString();
 			FillStack(pInstance,sp);
 
 			UnmarkInstruction();
@@ -457,7 +457,7 @@ namespace Debugger1
 		static void FillStack(CFunctionInstance*pInstance,uint count)
 		{
 			m_pStack.Items.Clear();
-			p*pStack=Module.GetInstanceStack(pInstance);
+			ValueStack*pStack=Module.GetInstanceStack(pInstance);
 			for(uint i=0;i<count;i++)
 			{
 				StackItem*pItem=Module.GetStackItem(pStack,i);
@@ -496,8 +496,8 @@ namespace Debugger1
 		public sbyte*ConvertStringToCharArray(string pString)
 		{
 			// Bytes follow the system's default ANSI code page, not UTF-8.
-			System.Text.Encoding ascii=System.Text.Encoding.Default;
-			Byte[] encodedBytes=ascii.GetBytes(pString);
+			System.Text.Encoding encoding=System.Text.Encoding.Default;
+			Byte[] encodedBytes=encoding.GetBytes(pString);
 			
 			// One extra byte holds the terminating zero, so "abc" takes 4 bytes with the last one
 			// 0.
