@@ -10,7 +10,7 @@ using System.Security;
 
 internal partial class Module
 {
-    public const uint npos = 4294967295;
+    public const uint npos = uint.MaxValue;
 
     [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -94,14 +94,12 @@ internal partial class Module
 
     public static unsafe sbyte* CopyChars(sbyte* _First1, sbyte* _First2, uint _Count)
     {
-        var target = memcpy((void*) _First1, (void*) _First2, _Count);
-        return (sbyte*) target;
+        return (sbyte*) memcpy(_First1, _First2, _Count);
     }
 
     public static unsafe sbyte* MoveChars(sbyte* _First1, sbyte* _First2, uint _Count)
     {
-        var target = memmove((void*) _First1, (void*) _First2, _Count);
-        return (sbyte*) target;
+        return (sbyte*) memmove(_First1, _First2, _Count);
     }
 
     [SpecialName]
@@ -112,8 +110,7 @@ internal partial class Module
 
     public static unsafe ValueStack* GetInstanceStack(CFunctionInstance* self)
     {
-        var stack = (ValueStack*) self;
-        return stack;
+        return (ValueStack*) self;
     }
 
     /// <summary>
@@ -122,20 +119,17 @@ internal partial class Module
     /// </summary>
     public static unsafe uint GetCurrentPC(CFunctionInstance* self)
     {
-        var value = *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 4);
-        return (uint) value;
+        return (uint) *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 4);
     }
 
     public static unsafe uint GetCurrentSP(CFunctionInstance* self)
     {
-        var value = *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 8);
-        return (uint) value;
+        return (uint) *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 8);
     }
 
     public static unsafe uint GetCurrentBSP(CFunctionInstance* self)
     {
-        var value = *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 12);
-        return (uint) value;
+        return (uint) *(int*) ((byte*) GetActivationStackItem((ActivationStack*) ((byte*) self + 8), (uint) *(int*) ((byte*) self + 16)) + 12);
     }
 
     /// <summary>
@@ -152,8 +146,7 @@ internal partial class Module
         }
         var form = new Debugger1.Form1();
         Application.Run(form);
-        var exitCode = 0;
-        return exitCode;
+        return 0;
     }
 
     [STAThread]
@@ -164,8 +157,7 @@ internal partial class Module
 
     public static unsafe uint GetStackCapacity(ValueStack* self)
     {
-        var value = *(int*) ((byte*) self + 4);
-        return (uint) value;
+        return (uint) *(int*) ((byte*) self + 4);
     }
 
     /// <summary>
@@ -298,16 +290,14 @@ internal partial class Module
         {
             // Source and target overlap, so this must be a move, not a copy.
             MoveChars(GetBuffer(self) + _Off, GetBuffer(self) + _Off + _Count, (uint) *(int*) ((byte*) self + 20) - _Off - _Count);
-            var newSize = (uint) *(int*) ((byte*) self + 20) - _Count;
-            SetSize(self, newSize);
+            SetSize(self, (uint) *(int*) ((byte*) self + 20) - _Count);
         }
         return self;
     }
 
     public static unsafe uint GetSize(std.basic_string* self)
     {
-        var size = *(int*) ((byte*) self + 20);
-        return (uint) size;
+        return (uint) *(int*) ((byte*) self + 20);
     }
 
     /// <summary>
@@ -351,8 +341,7 @@ internal partial class Module
                 }
             }
         }
-        var hasRoom = (byte) (0 < _Newsize ? 1 : 0);
-        return hasRoom != 0;
+        return 0 < _Newsize;
     }
 
     public static unsafe sbyte* GetBuffer(std.basic_string* self)
@@ -371,7 +360,7 @@ internal partial class Module
     /// </summary>
     public static unsafe void Deallocate(std.char_allocator* self, sbyte* _Ptr, uint _Count)
     {
-        delete((void*) _Ptr);
+        delete(_Ptr);
     }
 
     /// <summary>
@@ -381,27 +370,26 @@ internal partial class Module
     public static unsafe uint GetMaxSize(std.basic_string* self)
     {
         var maxCount = GetAllocatorMaxSize((std.char_allocator*) self);
-        int maxSize;
+        uint maxSize;
         if (maxCount <= 1)
         {
             maxSize = 1;
         }
         else
         {
-            maxSize = (int) maxCount - 1;
+            maxSize = maxCount - 1;
         }
-        return (uint) maxSize;
+        return maxSize;
     }
 
     public static unsafe sbyte* Allocate(std.char_allocator* self, uint _Count)
     {
-        sbyte* buffer = AllocateChars(_Count, null);
-        return buffer;
+        return AllocateChars(_Count, null);
     }
 
     public static unsafe uint GetAllocatorMaxSize(std.char_allocator* self)
     {
-        uint maxCount = unchecked((uint) 4294967295);
+        uint maxCount = uint.MaxValue;
         uint result;
         if (0 < maxCount)
         {
@@ -454,8 +442,7 @@ internal partial class Module
 
     public static unsafe sbyte* AllocateChars(uint _Count, sbyte* _Tag)
     {
-        void* buffer = @new(_Count);
-        return (sbyte*) buffer;
+        return (sbyte*) @new(_Count);
     }
 
     /// <summary>
@@ -479,8 +466,7 @@ internal partial class Module
     public static unsafe std.vector.iterator* GetBegin(std.vector* self, std.vector.iterator* result)
     {
         ConstructIterator(result, (FUNCTION_HEADER**) (*(int*) ((byte*) self + 4)));
-        var begin = result;
-        return begin;
+        return result;
     }
 
     public static unsafe FUNCTION_HEADER** Dereference(std.vector.iterator* self)
@@ -501,9 +487,8 @@ internal partial class Module
     /// </summary>
     public static unsafe std.vector.iterator* Advance(std.vector.iterator* self, int _Off)
     {
-        *(int*) self = (*(int*) self + _Off * 4);
-        var advanced = self;
-        return advanced;
+        *(int*) self += _Off * 4;
+        return self;
     }
 
     public static unsafe FUNCTION_HEADER** DereferenceConst(std.vector.const_iterator* self)
