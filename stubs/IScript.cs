@@ -242,7 +242,7 @@ public unsafe struct IScript
                     self->Ended = true;
                     return true;
                 }
-                record[1] += 9;
+                record[1] += Size(Call);
                 instance[4]++;
                 var callee = CurrentRecord(self);
                 callee[0] = o1;
