@@ -436,8 +436,7 @@ internal partial class Module
     public static unsafe FUNCTION_HEADER** GetSlot(std.vector* self, uint _Pos)
     {
         var begin = new std.vector.iterator();
-        var slot = Dereference(Advance(GetBegin(self, &begin), (int) _Pos));
-        return slot;
+        return Dereference(Advance(GetBegin(self, &begin), (int) _Pos));
     }
 
     public static unsafe sbyte* AllocateChars(uint _Count, sbyte* _Tag)
